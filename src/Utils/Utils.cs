@@ -252,12 +252,13 @@ namespace Utils
 			int[] iNames = new int[n];
 			for(i = 0; i <= sNames.Length - 1; i++)
 			{
+				// Mono gives the names back in lower case, so "Program" is matched in any case;
 				// int.Parse accepts the leading space left by "Program 3", but any subkey not
 				// named "Program<number>" throws a FormatException.
-				iNames[i] = int.Parse((sNames[i]).Replace("Program", ""));
-				if(int.Parse((sNames[i]).Replace("Program", "")) > i2)
+				iNames[i] = int.Parse((sNames[i]).ToLower().Replace("program", ""));
+				if(int.Parse((sNames[i]).ToLower().Replace("program", "")) > i2)
 				{
-					i2 = int.Parse((sNames[i]).Replace("Program", ""));
+					i2 = int.Parse((sNames[i]).ToLower().Replace("program", ""));
 				}
 			}
 
@@ -291,6 +292,7 @@ namespace Utils
 						Freq = HKLMchannel.GetValue("Frequency").ToString();
 						ChannelName = HKLMchannel.GetValue("Name").ToString();
 					}
+					HKLMchannel.Close();
 				}
 				ProgramName = (HKLMsub.GetValue("Program")).ToString();
 
@@ -341,6 +343,7 @@ namespace Utils
 				HKLMsub.SetValue("Length", IntToBinary(mins));
 				HKLMsub.SetValue("Multi", IntToBinary(0));
 				HKLMsub.SetValue("Program", ProgName);
+				HKLMsub.Close();
 			}
 			else
 			{
