@@ -25,8 +25,8 @@ namespace Tests
 			public void OpenMRUFile( string File ) { Opened = File; }
 		}
 
-		private ClientForm form = new ClientForm();
-		private MenuItem recent = new MenuItem( "Recent Files" );
+		private ClientForm form;
+		private MenuItem recent;
 		private FileMenuItem file;
 		private MRUManager mru = new MRUManager();
 		private string dir = Directory.GetCurrentDirectory();
@@ -34,6 +34,14 @@ namespace Tests
 		public MRUManagerTests()
 		{
 			Registry.CurrentUser.DeleteSubKeyTree( RegPath, false );
+			NewForm();
+		}
+
+		// a window with File > Recent Files
+		private void NewForm()
+		{
+			form = new ClientForm();
+			recent = new MenuItem( "Recent Files" );
 			file = new FileMenuItem( new MenuItem[] { recent } );
 			form.Menu = new MainMenu( new MenuItem[] { file } );
 		}
@@ -120,10 +128,7 @@ namespace Tests
 			form.Show();
 			form.Close();
 
-			form = new ClientForm();
-			recent = new MenuItem( "Recent Files" );
-			file = new FileMenuItem( new MenuItem[] { recent } );
-			form.Menu = new MainMenu( new MenuItem[] { file } );
+			NewForm();
 			new MRUManager().Initialize( form, recent, RegPath );
 			Assert.Equal( new string[] { "b.xml", "a.xml" }, Shown() );
 		}
