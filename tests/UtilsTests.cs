@@ -118,6 +118,8 @@ namespace Tests
 
 			Exception e = Assert.Throws<Exception>( () => General.SetTimer( tomorrow.AddHours( 20.5 ), "94", 30, "Film" ) );
 			Assert.Contains( "different multiplex", e.Message );
+			e = Assert.Throws<Exception>( () => General.SetTimer( tomorrow.AddHours( 19.5 ), "94", 120, "Film" ) );
+			Assert.Contains( "different multiplex", e.Message );
 			Assert.True( General.SetTimer( tomorrow.AddHours( 20.5 ), "93", 30, "Film" ) );
 			e = Assert.Throws<Exception>( () => General.SetTimer( tomorrow.AddHours( 20.5 ), "92", 30, "Film" ) );
 			Assert.Contains( "already set for this time and channel:", e.Message );

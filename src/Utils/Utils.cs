@@ -219,6 +219,7 @@ namespace Utils
 			HKLMsub = HKCUsub.OpenSubKey(RTChannelID.ToString());
 			if(HKLMsub == null)
 			{
+				HKCUsub.Close();
 				throw new Exception("The channel mappings have not yet been set up. Go to 'DigiTV settings' in the Options.");
 			}
 			// DigiID, DigiName, RTName and DigiFreq must all be present under the mapping key, or
@@ -228,6 +229,7 @@ namespace Utils
 			RTName = (HKLMsub.GetValue("RTName")).ToString();
 			DigiFreq = (HKLMsub.GetValue("DigiFreq")).ToString();
 			HKLMsub.Close();
+			HKCUsub.Close();
 
 			// If no mapping to a DigiTV channel then throw an error
 			if(DigiID == 0)
@@ -245,6 +247,7 @@ namespace Utils
 			// Open the DigiTV timers key 
 			HKCUsub = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\Nebula\\DigiTV\\Timer");
 			sNames = HKCUsub.GetSubKeyNames();
+			HKCUsub.Close();
 			// With no existing timers n is 0, i2 stays -1 and the new timer becomes "Program 0".
 			n = sNames.Length;
 
@@ -294,6 +297,7 @@ namespace Utils
 					}
 					HKLMchannel.Close();
 				}
+				HKLMsub2.Close();
 				ProgramName = (HKLMsub.GetValue("Program")).ToString();
 
 				// Establish anticipated start and finish times of TV programme currently under consideration:
@@ -303,10 +307,12 @@ namespace Utils
 				HKLMsub.Close();
 
 				HKLMsub = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\XMLTV EPG Viewer\\ChannelMappings\\" + Channel.ToString());
+				if(HKLMsub != null) HKLMsub.Close();
 
 				// Raise exception if new and existing timers are adjacent or overlap:
 				if((AntStart >= ExistingStart && AntStart <= ExistingFinish.AddMinutes(-MinSpacing))
-					|| (AntFinish >= ExistingStart.AddMinutes(MinSpacing) && AntFinish <= ExistingFinish))
+					|| (AntFinish >= ExistingStart.AddMinutes(MinSpacing) && AntFinish <= ExistingFinish)
+					|| (AntStart <= ExistingStart && AntFinish >= ExistingFinish))
 				{
 					// On the same multiplex only the very same channel is refused; another channel
 					// on that frequency is allowed at the same time.

@@ -288,6 +288,7 @@ namespace epgviewer
 						string akey = regEntryName + j.ToString();
 						rk.SetValue( akey, mruList[j] );
 					}
+					rk.Close();
 				}
 			}
 			catch( Exception exc )
@@ -320,6 +321,7 @@ namespace epgviewer
 						if( path.Length == 0 ) break; 
 						mruList.Add( path );
 					}
+					rk.Close();
 				}
 			}
 			catch( Exception exc )
