@@ -331,7 +331,7 @@ namespace Utils
 			}
 
 			// Add the new timer to the registry.
-			if(i2 < 49)
+			if(i2 < TimerLimit)
 			{
 				n2 = i2 + 1;
 				// The space is kept in the name; the parse above tolerates it.
