@@ -130,8 +130,6 @@ namespace Utils
 		/// </returns>
 		public static int BinaryToInt(byte[] byt)
 		{
-			string tempStr = "";
-			int i = 0;
 			string sNum = "";
 			int n = 0;
 
@@ -142,9 +140,7 @@ namespace Utils
 			// gives "012c", which is 300.
 			for(n = 0; n <= byt.Length - 1; n++)
 			{
-				tempStr = byt[n].ToString();
-				i = int.Parse(tempStr);
-				sNum += i.ToString("x2");
+				sNum += byt[n].ToString("x2");
 			}
 			// An empty array leaves sNum empty and the parse throws a FormatException; more than
 			// four bytes overflow UInt32 and throw.
@@ -374,7 +370,7 @@ namespace Utils
 		{
 			// BitConverter gives little-endian bytes on Windows; only the low two are kept, e.g.
 			// 2004 (0x07D4) becomes {0xD4, 0x07}. Values above 65535 lose their upper bits.
-			byte[] B = BitConverter.GetBytes(Convert.ToInt32(i));
+			byte[] B = BitConverter.GetBytes(i);
 			byte[] B2 = new byte[2];
 			B2[0] = B[0];
 			B2[1] = B[1];
