@@ -212,7 +212,7 @@ namespace Utils
 			}
 
 			// Check that this channel has been mapped
-			HKLMsub = HKCUsub.OpenSubKey(RTChannelID.ToString());
+			HKLMsub = HKCUsub.OpenSubKey(RTChannelID);
 			if(HKLMsub == null)
 			{
 				HKCUsub.Close();
@@ -241,9 +241,9 @@ namespace Utils
 			}
 
 			// Open the DigiTV timers key 
-			HKCUsub = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\Nebula\\DigiTV\\Timer");
-			sNames = HKCUsub.GetSubKeyNames();
-			HKCUsub.Close();
+			HKLMsub2 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\Nebula\\DigiTV\\Timer");
+			sNames = HKLMsub2.GetSubKeyNames();
+			HKLMsub2.Close();
 			// With no existing timers n is 0, i2 stays -1 and the new timer becomes "Program 0".
 			n = sNames.Length;
 
@@ -255,9 +255,9 @@ namespace Utils
 				// int.Parse accepts the leading space left by "Program 3", but any subkey not
 				// named "Program<number>" throws a FormatException.
 				iNames[i] = int.Parse((sNames[i]).ToLower().Replace("program", ""));
-				if(int.Parse((sNames[i]).ToLower().Replace("program", "")) > i2)
+				if(iNames[i] > i2)
 				{
-					i2 = int.Parse((sNames[i]).ToLower().Replace("program", ""));
+					i2 = iNames[i];
 				}
 			}
 
