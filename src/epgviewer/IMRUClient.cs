@@ -1,5 +1,3 @@
-using System.IO;
-
 namespace epgviewer {
     /// <summary>
     /// Implemented by a component the recent-files menu can hand a picked path to.
